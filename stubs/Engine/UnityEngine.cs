@@ -11,7 +11,7 @@ namespace UnityEngine
         private static long _lastPointer;
 
         /// <summary>Unique per object, like the native pointer behind it.</summary>
-        public IntPtr Pointer { get; } = new IntPtr(System.Threading.Interlocked.Increment(ref _lastPointer));
+        public IntPtr Pointer { get; } = new IntPtr(++_lastPointer);
 
         public int GetInstanceID() => (int)Pointer;
 
