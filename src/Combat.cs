@@ -41,7 +41,7 @@ namespace SukunaKit
         private static bool _warnedFriendlyFire;
 
         /// <summary>A one-line summary of how many NPCs, players and objects the move hit.</summary>
-        public static string Hit(string move, System.Func<Vector3, bool> inside, System.Func<Vector3, Vector3> push, float throwSpeed, float damage = 10000f)
+        public static string Hit(string move, System.Func<Vector3, bool> inside, System.Func<Vector3, Vector3> push, float throwSpeed, float damage = Lethal)
         {
             int npcs = 0, players = 0, props = 0;
 
