@@ -105,8 +105,7 @@ namespace SukunaKit
                 SpawnEffect = false,
                 SpawnCallback = (info) =>
                 {
-                    var go = info.Spawned; var ent = info.Entity;
-                    onSpawned?.Invoke(go, ent?.ID ?? (ushort)0);
+                    onSpawned?.Invoke(info.Spawned, info.Entity?.ID ?? 0);
                 }
             };
 
