@@ -235,10 +235,10 @@ namespace SukunaKit
 
             try
             {
-                HelperMethods.SpawnCrate(barcode, pos, rot, Vector3.one, true, (System.Action<GameObject>)(go =>
+                HelperMethods.SpawnCrate(barcode, pos, rot, Vector3.one, true, go =>
                 {
                     if (go != null) _effects.Add((go, 0, Time.unscaledTime + lifetime)); // id 0 = never networked
-                }), null);
+                }, null);
             }
             catch (System.Exception e) { Log?.Warning("Couldn't spawn " + barcode + ": " + e.Message); }
         }
