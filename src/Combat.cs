@@ -45,8 +45,6 @@ namespace SukunaKit
         {
             int npcs = 0, players = 0, props = 0;
 
-            _ = BoneLib.Player.RigManager;
-
             if (KillNpcs)
             {
                 foreach (var brain in UnityEngine.Object.FindObjectsOfType<AIBrain>())
